@@ -18,7 +18,7 @@ using System.Linq;
 using System.Reflection;
 using System.Xml;
 using System.Xml.Serialization;
-using Configuration = LANNOLOR.Amelia.Tools.Reporting.Interface.Configuration;
+using Configuration = LANNOLOR.Amelia.Tools.ReportingEngine.Configuration;
 
 namespace LANNOLOR.Amelia.Tools.ReportingEngine
 {
@@ -1128,7 +1128,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
         /// against an expected result type. A null or empty error list means valid. Column types
         /// outside the listed DbTypes throw.
         /// </summary>
-        public static bool ValidateExpression(string expressionTerm, Dictionary<string, DbType> columns, Type expectedType = null)
+        public static bool ValidateExpression(this string expressionTerm, Dictionary<string, DbType> columns, Type expectedType = null)
         {
             MathExpression expression = new MathExpression(expressionTerm);
             foreach (KeyValuePair<string, DbType> kvp in columns)

@@ -692,7 +692,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                         dataColumn.ColumnName = column.Alias;
 
                     if (column != null && column.Index > -1)
-                        dataColumn.SetOrdinal(Math.Min(column.Index, dataView.Table.Columns.Count-1));
+                        dataColumn.SetOrdinal(System.Math.Min(column.Index, dataView.Table.Columns.Count-1));
                 }
             }
 
@@ -852,11 +852,11 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
 
                         np.ExtendedProperties["Highlight"] = np.ExtendedProperties["Highlight"] + columnNamevh + ",";
                         var columns = (from DataColumn c in np.Columns where c.ColumnMapping != MappingType.Hidden select c).ToList();
-                        np.ExtendedProperties["Highlight"] = np.ExtendedProperties["Highlight"] + (columns.FindIndex(c => c.ColumnName == columnNamevh) + 1) + ",";
+                        np.ExtendedProperties["Highlight"] = (string)np.ExtendedProperties["Highlight"] + (columns.FindIndex(c => c.ColumnName == columnNamevh) + 1) + ",";
                     }
-                    np.ExtendedProperties["Highlight"] = np.ExtendedProperties["Highlight"] + valueHighlighted.Value + ",";
-                    np.ExtendedProperties["Highlight"] = np.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedComparer + ",";
-                    np.ExtendedProperties["Highlight"] = np.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedType + ";";
+                    np.ExtendedProperties["Highlight"] = (string)np.ExtendedProperties["Highlight"] + valueHighlighted.Value + ",";
+                    np.ExtendedProperties["Highlight"] = (string)np.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedComparer + ",";
+                    np.ExtendedProperties["Highlight"] = (string)np.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedType + ";";
                 }
             }
             return np;
@@ -1159,10 +1159,10 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
             DataTable dt = null;
             switch (statusTable.StatusTableType)
             {
-                case StatusTable.Simulation:
+                case StatusTable.ModelModules:
                     dt = statusTable.GetData(Modules);
                     break;
-                case StatusTable.Model:
+                case StatusTable.Common:
                     var table = statusTable as CommonStatusTable;
                     dt = statusTable.GetData(table.Items);
                     break;
@@ -1251,7 +1251,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
             {
                 var dataColumn2 = dataView.Table.Columns[column.Name];
                 if (dataColumn2 != null)
-                    dataColumn2.SetOrdinal(Math.Min(Math.Max(0, column.Index), dataView.Table.Columns.Count-1));
+                    dataColumn2.SetOrdinal(System.Math.Min(System.Math.Max(0, column.Index), dataView.Table.Columns.Count-1));
             }
 
             for (var i = 0; i < dataView.Table.Columns.Count; i++)
@@ -1303,11 +1303,11 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                                 if (dt.Columns[columnNamevh] == null)
                                     columnNamevh = reportingBaseTable.Columns.Find(c => c.Name == columnNamevh).Alias;
                                 dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + columnNamevh + ",";
-                                dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + (dt.Columns.IndexOf(columnNamevh) + 1) + ",";
+                                dt.ExtendedProperties["Highlight"] = (string)dt.ExtendedProperties["Highlight"] + (dt.Columns.IndexOf(columnNamevh) + 1) + ",";
                             }
-                            dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + valueHighlighted.Value + ",";
-                            dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedComparer + ",";
-                            dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedType + ";";
+                            dt.ExtendedProperties["Highlight"] = (string)dt.ExtendedProperties["Highlight"] + valueHighlighted.Value + ",";
+                            dt.ExtendedProperties["Highlight"] = (string)dt.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedComparer + ",";
+                            dt.ExtendedProperties["Highlight"] = (string)dt.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedType + ";";
                         }
                     }
                     dataSet.Tables.Add(dt);
@@ -1340,9 +1340,9 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                     {
                         dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + ",";
                         dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + "-1,";
-                        dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + valueHighlighted.Value + ",";
-                        dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedComparer + ",";
-                        dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedType + ";";
+                        dt.ExtendedProperties["Highlight"] = (string)dt.ExtendedProperties["Highlight"] + valueHighlighted.Value + ",";
+                        dt.ExtendedProperties["Highlight"] = (string)dt.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedComparer + ",";
+                        dt.ExtendedProperties["Highlight"] = (string)dt.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedType + ";";
                     }
                 }
                 dataSet.Tables.Add(dt);
@@ -1371,7 +1371,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
             t1.TableName = fromTable.TableName;
 
             DataTable t2;
-            if (join.JoinType == Configuration.JoinTypeEnum.DataTable)
+            if (join.JoinType == Configuration.JoinTypeEnum.ToTable)
             {
                 var toTable = Tables.Find(t => t.TableName == join.ToTable);
                 dataView = QueryBySelection(toTable.AsDataTable(), SelectionTable, join.GetEnabledSelections());
@@ -1450,7 +1450,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
             {
                 var dataColumn2 = dataView.Table.Columns[column.Name];
                 if (dataColumn2 != null)
-                    dataColumn2.SetOrdinal(Math.Min(Math.Max(0, column.Index), dataView.Table.Columns.Count-1));
+                    dataColumn2.SetOrdinal(System.Math.Min(System.Math.Max(0, column.Index), dataView.Table.Columns.Count-1));
             }
 
             if (join.JoinType == Configuration.JoinTypeEnum.ToResult)
@@ -1514,11 +1514,11 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                             if (dt.Columns[columnNamevh] == null)
                                 columnNamevh = join.Columns.Find(c => c.Name == columnNamevh).Alias;
                             dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + columnNamevh + ",";
-                            dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + (dt.Columns.IndexOf(columnNamevh) + 1) + ",";
+                            dt.ExtendedProperties["Highlight"] = (string)dt.ExtendedProperties["Highlight"] + (dt.Columns.IndexOf(columnNamevh) + 1) + ",";
                         }
-                        dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + valueHighlighted.Value + ",";
-                        dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedComparer + ",";
-                        dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedType + ";";
+                        dt.ExtendedProperties["Highlight"] = (string)dt.ExtendedProperties["Highlight"] + valueHighlighted.Value + ",";
+                        dt.ExtendedProperties["Highlight"] = (string)dt.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedComparer + ",";
+                        dt.ExtendedProperties["Highlight"] = (string)dt.ExtendedProperties["Highlight"] + valueHighlighted.ValueHighlightedType + ";";
                     }
                 }
                 dataSet.Tables.Add(dt);

@@ -1,0 +1,34 @@
+// Stand-in for LANNOLOR.Services.Provider.OpenXML, the spreadsheet writer, handed on to ClosedXML.
+using System.Data;
+using System.Linq;
+using ClosedXML.Excel;
+
+namespace LANNOLOR.Services.Provider.OpenXML
+{
+    public static class OpenXmlExtensions
+    {
+        /// <summary>
+        /// Writes each table of the data set to a sheet of its name.
+        /// </summary>
+        public static void SaveAsXlsx(this DataSet dataSet, string fileName)
+        {
+            using (XLWorkbook workbook = new XLWorkbook())
+            {
+                foreach (DataTable table in dataSet.Tables)
+                {
+                    workbook.Worksheets.Add(table, table.TableName);
+                }
+                workbook.SaveAs(fileName);
+            }
+        }
+
+        /// <summary>
+        /// A name that a spreadsheet accepts for a sheet: at most 31 characters, none of : \ / ? * [ ].
+        /// </summary>
+        public static string AsValidSheetName(this string name)
+        {
+            string valid = new string(name.Select(c => ":\\/?*[]".IndexOf(c) < 0 ? c : '_').ToArray());
+            return valid.Length > 31 ? valid.Substring(0, 31) : valid;
+        }
+    }
+}
