@@ -804,6 +804,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                             break;
                     }
 
+                    if (list.Count > 0) row[1] = groupcMapping[i];
                     foreach (var stats in valuesDictionary[func].Keys)
                     {
                         if (row.Table.Columns[stats].DataType == typeof (DateTime))

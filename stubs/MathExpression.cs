@@ -79,7 +79,8 @@ namespace LANNOLOR.Math.Expression
 
     public class MathExpression
     {
-        private const ExpressionOptions Options = ExpressionOptions.StringConcat | ExpressionOptions.IgnoreCaseAtBuiltInFunctions;
+        // '+' joins text and adds numbers as it is; NCalc's StringConcat would join numbers too.
+        private const ExpressionOptions Options = ExpressionOptions.IgnoreCaseAtBuiltInFunctions;
         private readonly string _text;
         private List<string> _expressionVariables;
 
