@@ -103,11 +103,13 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Example
         }
 
         /// <summary>
-        /// Adds a model table with the columns and rows of a data table.
+        /// Adds a model table with the columns and rows of a data table; the nodes have a
+        /// geometry, the catchments a polygon.
         /// </summary>
         public MUTable AddTable(DataTable table)
         {
-            MUTable muTable = Tables.Add(new MUTable(table.TableName));
+            MUTable muTable = Tables.Add(table.TableName == "msm_Node" ? new GeomTable(table.TableName)
+                : table.TableName == "msm_Catchment" ? new CatchmentTable() : new MUTable(table.TableName));
             foreach (DataColumn column in table.Columns)
             {
                 muTable.Columns.Add(new ColumnDefinition(column.ColumnName, AsDbType(column.DataType)));

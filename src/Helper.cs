@@ -671,17 +671,18 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
         }
 
         /// <summary>
-        /// Keeps only the entries whose column is not hidden. inputData must be indexed the same
-        /// way as sourceTable.Columns.
+        /// Keeps only the entries whose column is not hidden. The last entries of inputData are
+        /// indexed the same way as sourceTable.Columns; the entries before them are kept.
         /// </summary>
         public static object[] AsVisibleList(this List<object> inputData, IMUTable sourceTable)
         {
-            List<object> outPutList = new List<object>();
+            int offset = inputData.Count - sourceTable.Columns.Count;
+            List<object> outPutList = inputData.Take(offset).ToList();
             for (int i = 0; i < sourceTable.Columns.Count; i++)
             {
                 if (sourceTable.Columns[i].IsHiddenColumn == false)
                 {
-                    outPutList.Add(inputData[i]);
+                    outPutList.Add(inputData[i + offset]);
                 }
             }
 

@@ -19,8 +19,8 @@ namespace LANNOLOR.Amelia.DataModule.Interface.Services
         IEnumerable<IMUTable> ActiveModelTables { get; }
         SortedList<int, string> GetDomain(string tableName, string fieldName);
         IMUTable GetCSTable(string tableName);
-        IScenarioDifferenceData ScenarioDifferences(string scenarioId2, string scenarioId1);
-        IScenarioDifferenceData AlternativeDifferences(string groupName, string alternative2, string alternative1);
+        IScenarioDifferenceData ScenarioDifferences(string scenarioId1, string scenarioId2);
+        IScenarioDifferenceData AlternativeDifferences(string groupName, string alternative1, string alternative2);
     }
 
     public interface IMUTable
@@ -100,7 +100,9 @@ namespace LANNOLOR.Amelia.DataModule.Interface.Services
         public Dictionary<string, SortedList<int, string>> Domains { get; private set; }
 
         /// <summary>
-        /// The differences that the host's scenario engine found, under DifferenceKey.
+        /// The differences that the host's scenario engine found, under DifferenceKey of the names
+        /// in the order of the calls below: the first scenario or alternative is the one whose
+        /// values are ValueInScenario1 and whose own rows are RowsOnlyInScenario1.
         /// </summary>
         public Dictionary<string, IScenarioDifferenceData> RecordedDifferences { get; private set; }
 
@@ -111,9 +113,12 @@ namespace LANNOLOR.Amelia.DataModule.Interface.Services
             get { return GetCSTable(tableName); }
         }
 
+        /// <summary>
+        /// The model's tables; the status codes are the host's own.
+        /// </summary>
         public IEnumerable<IMUTable> ActiveModelTables
         {
-            get { return Tables.Values; }
+            get { return Tables.Values.Where(t => !(t is StatusCodeTable)); }
         }
 
         public T Add<T>(T table) where T : MUTable
@@ -140,14 +145,14 @@ namespace LANNOLOR.Amelia.DataModule.Interface.Services
             return string.Join("|", names);
         }
 
-        public IScenarioDifferenceData ScenarioDifferences(string scenarioId2, string scenarioId1)
+        public IScenarioDifferenceData ScenarioDifferences(string scenarioId1, string scenarioId2)
         {
-            return Recorded(DifferenceKey(scenarioId2, scenarioId1));
+            return Recorded(DifferenceKey(scenarioId1, scenarioId2));
         }
 
-        public IScenarioDifferenceData AlternativeDifferences(string groupName, string alternative2, string alternative1)
+        public IScenarioDifferenceData AlternativeDifferences(string groupName, string alternative1, string alternative2)
         {
-            return Recorded(DifferenceKey(groupName, alternative2, alternative1));
+            return Recorded(DifferenceKey(groupName, alternative1, alternative2));
         }
 
         private IScenarioDifferenceData Recorded(string key)
