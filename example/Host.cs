@@ -25,6 +25,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Example
             Tables.Add(new SelectionTable());
             Tables.Add(new BookmarkTable());
             Setup = new SetupDataAccessor();
+            Setup.Nodes["Description"] = new ProjectDescriptionData();
             ProjectFile = new ProjectFileOperations { ProjectFilePath = projectFilePath };
             ProjectFile.ProjectRootNodeData.ModuleData.DBType = DBTypes.AmeliaAccessDBtype;
             ProjectFile.ProjectRootNodeData.ModuleData.DBFilePath = projectFilePath;

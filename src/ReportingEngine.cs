@@ -1539,6 +1539,16 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                 di.ExtendedProperties.Add("Name", chartDefinition.Name);
             if (chartDefinition.DescriptionEnabled && !string.IsNullOrEmpty(chartDefinition.Description))
                 di.ExtendedProperties.Add("Description", chartDefinition.Description);  
+
+            chartDefinition.Chart.LoadFromStream(chartDefinition.ReadDefinitionStream());
+            chartDefinition.Chart.Width = chartDefinition.Width;
+            chartDefinition.Chart.Height = chartDefinition.Height;
+            var imageStream = new MemoryStream();
+            chartDefinition.Chart.ExportToImage(imageStream, System.Drawing.Imaging.ImageFormat.Png);
+            di.ExtendedProperties.Add("ImageData", string.Format("data:image/png;base64,{0}", Convert.ToBase64String(imageStream.ToArray())));
+            di.ExtendedProperties.Add("ImageWidth", chartDefinition.Width.ToString());
+            di.ExtendedProperties.Add("ImageHeight", chartDefinition.Height.ToString());
+            dataSet.Tables.Add(di);
         }
 
         private void WriteImageTableDef(DataSet dataSet, Configuration.ImageDefinition imageDefinition)
