@@ -680,9 +680,8 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
         {
             if (!(reportingBaseTable is Configuration.Result))
             {
-                for (int i = 0; i < dataView.Table.Columns.Count; i++)
+                foreach (var dataColumn in dataView.Table.Columns.Cast<DataColumn>().ToList())
                 {
-                    var dataColumn = dataView.Table.Columns[i];
                     var column = reportingBaseTable.ColumnsOrdered.Find(c => c.Name == dataColumn.ColumnName) ?? reportingBaseTable.ColumnsOrdered.Find(c => c.Alias == dataColumn.ColumnName);
                     if (column == null || !column.Enabled || !dataColumn.IsNumeric())
                     {

@@ -49,7 +49,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
             Assert.Equal(new object[] { "VariationNo=Constant;", "VariationNo=Cyclic;", "Total" }, byVariation.Column("Group"));
         }
     
-        private static Host NodeModel()
+        internal static Host NodeModel()
         {
             Host host = new Host("model.mdb");
             MUTable nodes = host.AddTable("msm_Node", "MUID,TypeNo:Int32,Diameter:Double,GroundLevel:Double,InvertLevel:Double,Description,Status:Int32",
@@ -79,7 +79,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
             return new Configuration.BaseObject(name, enabled) { Alias = alias };
         }
 
-        private static Configuration.BaseTable NodeTable(params string[] selections)
+        internal static Configuration.BaseTable NodeTable(params string[] selections)
         {
             Configuration.BaseTable table = new Configuration.BaseTable { Name = "msm_Node", Alias = "Nodes" };
             table.Columns.AddRange(new[] { Column("MUID", "Node"), Column("TypeNo", "Type"), Column("Diameter"), Column("GroundLevel", enabled: false), Column("InvertLevel"), Column("Description", enabled: false), Column("Status") });
@@ -114,7 +114,6 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
         public void SummaryGivesEachStatisticPerGroupAndTotal()
         {
             Configuration.BaseTable table = NodeTable();
-            table.Columns.RemoveAll(c => c.Name == "Status");
             table.Statistics.SetAll(true);
             table.Statistics.Groups.Add(new Configuration.BaseObject("TypeNo", true));
 
