@@ -20,6 +20,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
     /// A list of key-value pair.
     /// </summary>
     /// <value>The items.</value>
+    [System.Xml.Serialization.XmlIgnore]
     public IList<KeyValuePair<string, object>> Items { get; private set; }
   }
 }

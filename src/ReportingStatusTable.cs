@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
+using System.Xml.Serialization;
 using LANNOLOR.Amelia.Tools.Reporting.Interface;
 using LANNOLOR.Amelia.Tools.ReportingEngine.Properties;
 
@@ -9,6 +10,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
   /// Base for status tables; subclasses only choose the StatusTable type.
   /// </summary>
   [System.Serializable]
+  [XmlInclude(typeof(CommonStatusTable)), XmlInclude(typeof(ReportingModelModules))]
   public abstract class ReportingStatusTable : Configuration.BaseObject, IReportingStatusTable
   {
     /// <summary>
