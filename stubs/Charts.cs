@@ -11,9 +11,7 @@ namespace DevExpress.Utils
 {
     public enum DefaultBoolean
     {
-        True,
-        False,
-        Default
+        True
     }
 }
 
@@ -21,16 +19,11 @@ namespace DevExpress.XtraCharts
 {
     public enum LegendAlignmentHorizontal
     {
-        Left,
-        Center,
-        Right
+        Left
     }
 
     public enum LegendAlignmentVertical
     {
-        Top,
-        Center,
-        Bottom,
         BottomOutside
     }
 

@@ -138,7 +138,8 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
             result.Statistics.SetAll(false);
             result.Locations.Add(new Configuration.Location("L1", ItemTypeEnum.Reach, true));
             result.Locations.Add(new Configuration.Location("N2", ItemTypeEnum.Node, true));
-            result.Locations.Add(new Configuration.Location("N1", ItemTypeEnum.Node, false));
+            result.Locations.Add(new Configuration.Location("N1", ItemTypeEnum.Node, true));
+            result.Locations.Add(new Configuration.Location("W1", ItemTypeEnum.Weir, false));
             result.Selections.Add(new Configuration.Selection { Name = "Pumps" });
             result.ExpressionEnabled = true;
             result.Expression = "[DateTime] > #2026/06/01 12:00:00#";
@@ -147,7 +148,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
 
             DataTable table = TestModel.Read(engine.Run()).Tables["Levels and flows"];
 
-            Assert.Equal(new[] { "DateTime", "Node 'N2' - Water level [m]", "Reach 'L1' - Discharge [m^3/s]", "Reach 'L1' - Discharge [m^3/s] (1)", "Pump 'P1' - Discharge [m^3/s]" }, table.ColumnNames());
+            Assert.Equal(new[] { "DateTime", "Node 'N1' - Water level [m]", "Node 'N2' - Water level [m]", "Reach 'L1' - Discharge [m^3/s]", "Reach 'L1' - Discharge [m^3/s] (1)", "Pump 'P1' - Discharge [m^3/s]" }, table.ColumnNames());
             Assert.Equal(new object[] { Start.AddMinutes(5), Start.AddMinutes(10) }, table.Column("DateTime"));
             Assert.Equal(new[] { 0.4, 0.6 }, table.Column("Reach 'L1' - Discharge [m^3/s] (1)").Select(v => System.Math.Round((double)v, 3)));
             Assert.Equal(new[] { 0.05, 0.1 }, table.Column("Pump 'P1' - Discharge [m^3/s]").Select(v => System.Math.Round((double)v, 3)));
