@@ -225,26 +225,26 @@ namespace LANNOLOR.Amelia.DataModule.Interface.Services
     /// </summary>
     public class MUTable : IMUTable
     {
-        private readonly List<RowData> _rows = new List<RowData>();
-
         public MUTable(string tableName)
         {
             TableName = tableName;
             Columns = new ColumnCollection();
+            Rows = new List<RowData>();
         }
 
         public string TableName { get; private set; }
         public ColumnCollection Columns { get; private set; }
         public IDataTableContainer DataTables { get; set; }
+        protected List<RowData> Rows { get; private set; }
 
         public void AddRow(string muid, params string[] data)
         {
-            _rows.Add(new RowData { MUID = muid, Data = data });
+            Rows.Add(new RowData { MUID = muid, Data = data });
         }
 
         public IEnumerable<string> GetMUIDs()
         {
-            return _rows.Select(r => r.MUID).ToList();
+            return Rows.Select(r => r.MUID).ToList();
         }
 
         /// <summary>
@@ -267,7 +267,7 @@ namespace LANNOLOR.Amelia.DataModule.Interface.Services
             }
 
             List<string> muids = new List<string>();
-            foreach (RowData row in _rows)
+            foreach (RowData row in Rows)
             {
                 foreach (KeyValuePair<string, IVariable> pair in mathExpression.Variables)
                 {
@@ -283,13 +283,13 @@ namespace LANNOLOR.Amelia.DataModule.Interface.Services
 
         public IRowData GetRow(string muid)
         {
-            RowData row = _rows.Find(r => r.MUID == muid);
+            RowData row = Rows.Find(r => r.MUID == muid);
             return new RowData { MUID = muid, Data = row == null ? new string[Columns.Count] : (string[])row.Data.Clone() };
         }
 
         public bool IsMuidExistInActive(string muid)
         {
-            return _rows.Any(r => r.MUID == muid);
+            return Rows.Any(r => r.MUID == muid);
         }
 
         public T As<T>() where T : class
@@ -371,8 +371,6 @@ namespace LANNOLOR.Amelia.DataModule.Interface.Services
     /// </summary>
     public class SelectionTable : MUTable, IMSSelectionTable
     {
-        private readonly List<string[]> _members = new List<string[]>();
-
         public SelectionTable()
             : base("m_Selection")
         {
@@ -383,23 +381,22 @@ namespace LANNOLOR.Amelia.DataModule.Interface.Services
 
         public void AddMember(string selection, string tableName, string muid)
         {
-            _members.Add(new[] { selection, tableName, muid });
-            AddRow(_members.Count.ToString(CultureInfo.InvariantCulture), selection, tableName, muid);
+            AddRow(Rows.Count.ToString(CultureInfo.InvariantCulture), selection, tableName, muid);
         }
 
         public List<string> GetSelectionList()
         {
-            return _members.Select(m => m[0]).Distinct().ToList();
+            return Rows.Select(r => r.Data[0]).Distinct().ToList();
         }
 
         public IEnumerable<string> GetTablesInSelection(string selection)
         {
-            return _members.Where(m => m[0] == selection).Select(m => m[1]).Distinct().ToList();
+            return Rows.Where(r => r.Data[0] == selection).Select(r => r.Data[1]).Distinct().ToList();
         }
 
         public IEnumerable<string> GetSelectionForTable(string selection, string tableName)
         {
-            return _members.Where(m => m[0] == selection && m[1] == tableName).Select(m => m[2]).ToList();
+            return Rows.Where(r => r.Data[0] == selection && r.Data[1] == tableName).Select(r => r.Data[2]).ToList();
         }
     }
 

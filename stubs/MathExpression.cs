@@ -82,11 +82,14 @@ namespace LANNOLOR.Math.Expression
         // '+' joins text and adds numbers as it is; NCalc's StringConcat would join numbers too.
         private const ExpressionOptions Options = ExpressionOptions.IgnoreCaseAtBuiltInFunctions;
         private readonly string _text;
+        private readonly NCalc.Expression _expression;
         private List<string> _expressionVariables;
 
         public MathExpression(string text)
         {
             _text = text;
+            _expression = new NCalc.Expression(text, Options) { CultureInfo = CultureInfo.InvariantCulture };
+            _expression.Functions["ToString"] = args => Convert.ToString(args.Evaluate(0), CultureInfo.InvariantCulture);
             Variables = new Dictionary<string, IVariable>();
         }
 
@@ -112,12 +115,11 @@ namespace LANNOLOR.Math.Expression
         /// </summary>
         public void Parse()
         {
-            NCalc.Expression expression = Create();
-            if (expression.HasErrors())
+            if (_expression.HasErrors())
             {
-                throw new ArgumentException("Invalid expression: " + _text, expression.Error);
+                throw new ArgumentException("Invalid expression: " + _text, _expression.Error);
             }
-            _expressionVariables = expression.GetParameterNames().Distinct().ToList();
+            _expressionVariables = _expression.GetParameterNames().Distinct().ToList();
         }
 
         public void AddVariable(IVariable variable)
@@ -168,12 +170,11 @@ namespace LANNOLOR.Math.Expression
 
         public object Evaluate()
         {
-            NCalc.Expression expression = Create();
             foreach (Variable variable in Variables.Values.Cast<Variable>())
             {
-                expression.Parameters[variable.Name] = variable.TypedValue;
+                _expression.Parameters[variable.Name] = variable.TypedValue;
             }
-            return expression.Evaluate();
+            return _expression.Evaluate();
         }
 
         public T Evaluate<T>()
@@ -190,13 +191,6 @@ namespace LANNOLOR.Math.Expression
                 return numeric;
             }
             return expected.IsInstanceOfType(result);
-        }
-
-        private NCalc.Expression Create()
-        {
-            NCalc.Expression expression = new NCalc.Expression(_text, Options) { CultureInfo = CultureInfo.InvariantCulture };
-            expression.Functions["ToString"] = args => Convert.ToString(args.Evaluate(0), CultureInfo.InvariantCulture);
-            return expression;
         }
     }
 }
