@@ -112,7 +112,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
             // and the default title set by this().
             Configuration config = Helper.Read(fileName);
             ModelSummary = config.ModelSummary;
-            ModelSetupTables = config.ModelSetupTables;
+            ReportingStatusTables = config.ReportingStatusTables;
             TablesEnabled = config.TablesEnabled;
             ModelSetupTables = config.ModelSetupTables;
             Results = config.Results;

@@ -621,35 +621,36 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
             {
                 foreach (var variable in parser.Variables)
                 {
-                    var type = column.DataType;
+                    var fieldType = column.Table.Columns[variable.Key].DataType;
                     if (row[variable.Key] is DBNull)
                     {
-                        if (type == typeof (string))
+                        if (fieldType == typeof (string))
                             variable.Value.Value = string.Empty;
-                        else if (type == typeof (double) || type == typeof (int))
+                        else if (fieldType == typeof (double) || fieldType == typeof (int))
                             variable.Value.Value = 0;
-                        else if (type == typeof (DateTime))
+                        else if (fieldType == typeof (DateTime))
                             variable.Value.Value = DateTime.MinValue;
                     }
                     else
                         variable.Value.Value = row[variable.Key];
+                }
 
-                    if (type == typeof(string))
-                    {
-                        row[column] = parser.Evaluate<string>();
-                    }
-                    else if (type == typeof(double))
-                    {
-                        row[column] = parser.Evaluate<double>();
-                    }
-                    else if (type == typeof(int))
-                    {
-                        row[column] = parser.Evaluate<int>();
-                    }
-                    else if (type == typeof(DateTime))
-                    {
-                        row[column] = parser.Evaluate<DateTime>();
-                    }
+                var type = column.DataType;
+                if (type == typeof(string))
+                {
+                    row[column] = parser.Evaluate<string>();
+                }
+                else if (type == typeof(double))
+                {
+                    row[column] = parser.Evaluate<double>();
+                }
+                else if (type == typeof(int))
+                {
+                    row[column] = parser.Evaluate<int>();
+                }
+                else if (type == typeof(DateTime))
+                {
+                    row[column] = parser.Evaluate<DateTime>();
                 }
             }
         }
@@ -848,7 +849,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                     {
                         var columnNamevh = valueHighlighted.Name;
                         if (np.Columns[columnNamevh] == null)
-                            columnNamevh = reportingBaseTable.Columns.Find(c => c.Name == columnNamevh).Alias;
+                            columnNamevh = reportingBaseTable.ColumnsOrdered.Find(c => c.Name == columnNamevh).Alias;
 
                         np.ExtendedProperties["Highlight"] = np.ExtendedProperties["Highlight"] + columnNamevh + ",";
                         var columns = (from DataColumn c in np.Columns where c.ColumnMapping != MappingType.Hidden select c).ToList();
@@ -1301,7 +1302,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                             {
                                 var columnNamevh = valueHighlighted.Name;
                                 if (dt.Columns[columnNamevh] == null)
-                                    columnNamevh = reportingBaseTable.Columns.Find(c => c.Name == columnNamevh).Alias;
+                                    columnNamevh = reportingBaseTable.ColumnsOrdered.Find(c => c.Name == columnNamevh).Alias;
                                 dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + columnNamevh + ",";
                                 dt.ExtendedProperties["Highlight"] = (string)dt.ExtendedProperties["Highlight"] + (dt.Columns.IndexOf(columnNamevh) + 1) + ",";
                             }
@@ -1512,7 +1513,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                         {
                             var columnNamevh = valueHighlighted.Name;
                             if (dt.Columns[columnNamevh] == null)
-                                columnNamevh = join.Columns.Find(c => c.Name == columnNamevh).Alias;
+                                columnNamevh = join.ColumnsOrdered.Find(c => c.Name == columnNamevh).Alias;
                             dt.ExtendedProperties["Highlight"] = dt.ExtendedProperties["Highlight"] + columnNamevh + ",";
                             dt.ExtendedProperties["Highlight"] = (string)dt.ExtendedProperties["Highlight"] + (dt.Columns.IndexOf(columnNamevh) + 1) + ",";
                         }

@@ -8,7 +8,8 @@ namespace LANNOLOR.Services.Provider.OpenXML
     public static class OpenXmlExtensions
     {
         /// <summary>
-        /// Writes each table of the data set to a sheet of its name.
+        /// Writes each table of the data set to a sheet of its name, with the columns that the report
+        /// shows (those not mapped as hidden).
         /// </summary>
         public static void SaveAsXlsx(this DataSet dataSet, string fileName)
         {
@@ -16,7 +17,8 @@ namespace LANNOLOR.Services.Provider.OpenXML
             {
                 foreach (DataTable table in dataSet.Tables)
                 {
-                    workbook.Worksheets.Add(table, table.TableName);
+                    string[] shown = table.Columns.Cast<DataColumn>().Where(c => c.ColumnMapping != MappingType.Hidden).Select(c => c.ColumnName).ToArray();
+                    workbook.Worksheets.Add(new DataView(table).ToTable(table.TableName, false, shown), table.TableName);
                 }
                 workbook.SaveAs(fileName);
             }

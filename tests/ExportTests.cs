@@ -97,7 +97,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
         }
 
         [Fact]
-        public void XlsxHoldsASheetForEachTableButTheImage()
+        public void XlsxHoldsASheetForEachTableButTheImageWithTheColumnsTheReportShows()
         {
             string target = Export(Report(), EnumExportTypes.Xlsx, "xlsx");
 
@@ -106,6 +106,9 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
             Assert.Contains("name=\"Nodes\"", workbook);
             Assert.Contains("name=\"Node summary\"", workbook);
             Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(workbook, "<(x:)?sheet ").Count);
+            string summary = ZipEntryText(target, "xl/tables/table3.xml");
+            Assert.Contains("name=\"Diameter\"", summary);
+            Assert.DoesNotContain("name=\"Node\"", summary);
         }
 
         [Fact]

@@ -60,7 +60,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
         }
 
         [Fact]
-        public void CalculateColumnFillsEachTypeAndTakesNullsAsTheColumnTypesDefault()
+        public void CalculateColumnFillsEachTypeOnceTheRowIsSetAndTakesNullsAsTheFieldTypesDefault()
         {
             DataTable nodes = Nodes();
             ReportingEngine engine = new ReportingEngine();
@@ -69,18 +69,28 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
             DataColumn next = nodes.Columns.Add("Next", typeof(int));
             DataColumn built = nodes.Columns.Add("Since", typeof(DateTime));
             DataColumn constant = nodes.Columns.Add("Constant", typeof(double));
+            nodes.Columns.Add("Description");
+            DataColumn perDiameter = nodes.Columns.Add("PerDiameter", typeof(int));
+            DataColumn countText = nodes.Columns.Add("CountText", typeof(string));
+            DataColumn noDescription = nodes.Columns.Add("NoDescription", typeof(int));
 
             engine.CalculateColumn(label, "'Node ' + [MUID]");
             engine.CalculateColumn(area, "[Diameter] * 2");
             engine.CalculateColumn(next, "[Count] + 1");
             engine.CalculateColumn(built, "[Built]");
             engine.CalculateColumn(constant, "7.5");
+            engine.CalculateColumn(perDiameter, "IF([Count] > 0, [Count] / [Diameter], 0)");
+            engine.CalculateColumn(countText, "[Count]");
+            engine.CalculateColumn(noDescription, "IF([Description] == '', 1, 0)");
 
             Assert.Equal(new object[] { "Node N1", "Node N2", "Node N3" }, nodes.Column("Label"));
             Assert.Equal(new object[] { 2.0, 5.0, 0.0 }, nodes.Column("Twice"));
             Assert.Equal(new object[] { 4, 5, 1 }, nodes.Column("Next"));
             Assert.Equal(new object[] { new DateTime(2001, 5, 1), new DateTime(2010, 1, 1), DateTime.MinValue }, nodes.Column("Since"));
             Assert.Equal(new object[] { 7.5, 7.5, 7.5 }, nodes.Column("Constant"));
+            Assert.Equal(new object[] { 3, 2, 0 }, nodes.Column("PerDiameter"));
+            Assert.Equal(new object[] { "3", "4", "0" }, nodes.Column("CountText"));
+            Assert.Equal(new object[] { 1, 1, 1 }, nodes.Column("NoDescription"));
         }
     }
 }

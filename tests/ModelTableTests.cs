@@ -111,6 +111,31 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
         }
 
         [Fact]
+        public void HighlightOnACalculatedColumnFindsItsAlias()
+        {
+            Configuration.ValueHighlighted highlight = new Configuration.ValueHighlighted { Name = "Depth", IsTableEffect = false, Value = 3.0, ValueHighlightedComparer = Configuration.ValueHighlightedComparerEnum.GreaterThan, ValueHighlightedType = Configuration.ValueHighlightedTypeEnum.Critical };
+            Configuration.BaseTable table = NodeTable();
+            Configuration.BaseTable summary = NodeTable();
+            summary.Alias = "Node summary";
+            summary.Statistics.Sum = true;
+            Configuration.Join join = new Configuration.Join { Name = "Links and nodes", FromTable = "msm_Link", FromField = "FromNode", ToTable = "msm_Node", ToField = "MUID" };
+            join.Columns.AddRange(new[] { Column("msm_Link_MUID"), Column("msm_Link_Length") });
+            join.Statistics.SetAll(false);
+            foreach (Configuration.BaseTable item in new[] { table, summary, join })
+            {
+                string expression = item == join ? "[msm_Link_Length] / 10" : "[GroundLevel] - [InvertLevel]";
+                item.ExtraColumns.Add(new Configuration.ExtraColumn("Depth", true) { Alias = "Cover", Expression = expression, ColumnType = typeof(double) });
+                item.ValuesHighlighted.Add(highlight);
+            }
+
+            DataSet report = NodeModel().Report(TestModel.Template(table, summary, join));
+
+            Assert.Equal("Cover,6,3,GreaterThan,Critical;", report.Tables["Nodes"].ExtendedProperties["Highlight"]);
+            Assert.Equal("Cover,4,3,GreaterThan,Critical;", report.Tables["Node summary"].ExtendedProperties["Highlight"]);
+            Assert.Equal("Cover,3,3,GreaterThan,Critical;", report.Tables["Links and nodes"].ExtendedProperties["Highlight"]);
+        }
+
+        [Fact]
         public void SummaryGivesEachStatisticPerGroupAndTotal()
         {
             Configuration.BaseTable table = NodeTable();

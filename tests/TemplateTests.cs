@@ -54,7 +54,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
             Configuration.ImageDefinition image = new Configuration.ImageDefinition { ImagePath = picture, Name = "Plan", NameEnabled = true };
             Configuration.ChartDefinition chart = Predefinitions.Calibration.Charts[0];
 
-            Configuration configuration = TestModel.Template(nodes, summary, join, result, image, chart);
+            Configuration configuration = TestModel.Template(new ReportingModelModules { Name = "Modules" }, nodes, summary, join, result, image, chart);
             configuration.Name = "Everything";
             configuration.UseStyle = true;
             configuration.ModelSummary.Enabled = true;
