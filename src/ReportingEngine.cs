@@ -1080,17 +1080,17 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                 {
                     var rowIndex = dict[change.MUID][0];
                     if (change.ValueInScenario2 == null)
-                        result.Rows[rowIndex][table.Columns.GetIndex(change.FieldName) + 2] = GetNullValue(table.Columns[change.FieldName].DbType);
+                        result.Rows[rowIndex][change.FieldName] = GetNullValue(table.Columns[change.FieldName].DbType);
                     else
-                        result.Rows[rowIndex][table.Columns.GetIndex(change.FieldName) + 2] = nameValueInScenario2 ?? change.ValueInScenario2;
-                    result.ExtendedProperties["HighlightChangedCells"] = result.ExtendedProperties["HighlightChangedCells"] + string.Format(" {0},{1};", rowIndex + 1, table.Columns.GetIndex(change.FieldName) + 1);
+                        result.Rows[rowIndex][change.FieldName] = nameValueInScenario2 ?? change.ValueInScenario2;
+                    result.ExtendedProperties["HighlightChangedCells"] = result.ExtendedProperties["HighlightChangedCells"] + string.Format(" {0},{1};", rowIndex + 1, result.Columns.IndexOf(change.FieldName) - 1);
 
                     rowIndex = dict[change.MUID][1];
                     if (change.ValueInScenario1 == null)
-                        result.Rows[rowIndex][table.Columns.GetIndex(change.FieldName) + 2] = GetNullValue(table.Columns[change.FieldName].DbType);
+                        result.Rows[rowIndex][change.FieldName] = GetNullValue(table.Columns[change.FieldName].DbType);
                     else
-                        result.Rows[rowIndex][table.Columns.GetIndex(change.FieldName) + 2] = nameValueInScenario1 ?? change.ValueInScenario1;
-                    result.ExtendedProperties["HighlightChangedCells"] = result.ExtendedProperties["HighlightChangedCells"] + string.Format(" {0},{1};", rowIndex + 1, table.Columns.GetIndex(change.FieldName) + 1);
+                        result.Rows[rowIndex][change.FieldName] = nameValueInScenario1 ?? change.ValueInScenario1;
+                    result.ExtendedProperties["HighlightChangedCells"] = result.ExtendedProperties["HighlightChangedCells"] + string.Format(" {0},{1};", rowIndex + 1, result.Columns.IndexOf(change.FieldName) - 1);
                     continue;
                 }
 
@@ -1103,7 +1103,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                 else
                     row[table.Columns.GetIndex(change.FieldName) + 2] = nameValueInScenario2 ?? change.ValueInScenario2;
                 result.Rows.Add(row.AsVisibleList(table));
-                result.ExtendedProperties["HighlightChangedCells"] = result.ExtendedProperties["HighlightChangedCells"] + string.Format(" {0},{1};", result.Rows.Count, table.Columns.GetIndex(change.FieldName) + 1);
+                result.ExtendedProperties["HighlightChangedCells"] = result.ExtendedProperties["HighlightChangedCells"] + string.Format(" {0},{1};", result.Rows.Count, result.Columns.IndexOf(change.FieldName) - 1);
 
                 row = new List<dynamic> { count++, "changed, " + name1 };
                 row.AddRange(values.Data.AsTypedList(table));
@@ -1112,7 +1112,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                 else
                     row[table.Columns.GetIndex(change.FieldName) + 2] = nameValueInScenario1 ?? change.ValueInScenario1;
                 result.Rows.Add(row.AsVisibleList(table));
-                result.ExtendedProperties["HighlightChangedCells"] = result.ExtendedProperties["HighlightChangedCells"] + string.Format(" {0},{1};", result.Rows.Count, table.Columns.GetIndex(change.FieldName) + 1);
+                result.ExtendedProperties["HighlightChangedCells"] = result.ExtendedProperties["HighlightChangedCells"] + string.Format(" {0},{1};", result.Rows.Count, result.Columns.IndexOf(change.FieldName) - 1);
                 dict.Add(change.MUID, new List<int> { result.Rows.Count - 2, result.Rows.Count - 1 });
             }
 
@@ -1629,7 +1629,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                 column = dt.Columns.Add(Properties.Resources.ReportToolScenarioComment);
                 column.ExtendedProperties["Name"] = column.ColumnName;
 
-                var tempList = new List<dynamic> { scenarioManager.BaseScenario.Id, scenarioManager.BaseScenario.IsActive, string.Empty, scenarioManager.BaseScenario.Comment };
+                var tempList = new List<dynamic> { scenarioManager.BaseScenario.Name, scenarioManager.BaseScenario.IsActive, string.Empty, scenarioManager.BaseScenario.Comment };
                 foreach (var group in scenarioManager.AlternativeGroups)
                 {
                     column = dt.Columns.Add(group.Name);
@@ -1751,21 +1751,18 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
 
                 foreach (var group in alternativeGroups)
                 {
-                    row.Add(group.ActiveAlternative.Name);
+                    row.Add(HeldAlternative(scc, group.BaseAlternative));
                 }
 
                 table.Rows.Add(row.ToArray());
-
-                foreach (var scs in scenario.Children)
-                {
-                    var temp = from row1 in table.AsEnumerable()
-                               where row1.Field<string>(Properties.Resources.ReportToolScenario) == scs.Id
-                               select row1;
-
-                    if (!temp.Any() || table.Rows.Count <= 1)
-                        ScenarioHierarchy(table, alternativeGroups, scs);
-                }
+                ScenarioHierarchy(table, alternativeGroups, scc);
             }
+        }
+
+        private static string HeldAlternative(IScenario scenario, IAlternative alternative)
+        {
+            if (scenario.ContainsAlternative(alternative)) return alternative.Name;
+            return alternative.Children.Select(child => HeldAlternative(scenario, child)).FirstOrDefault(name => name != null);
         }
 
         private DataTable ScenarioAlternativeHierarchy(IScenarioManager scenarioManager, string alternativeGroupName)

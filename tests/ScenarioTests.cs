@@ -85,14 +85,36 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
         }
 
         [Fact]
-        public void ScenarioHierarchyListsTheScenariosWithTheirAlternatives()
+        public void ScenarioHierarchyListsEachScenarioAfterItsParentWithTheAlternativesItHolds()
         {
-            Host host = ScenarioModel();
+            Host host = new Host("model.mdb");
+            Alternative network = new Alternative("Base network") { IsActive = true };
+            Alternative network2030 = new Alternative("Network 2030", network);
+            Alternative network2050 = new Alternative("Network 2050", network);
+            Alternative loads = new Alternative("Base loads") { IsActive = true };
+            Alternative wet = new Alternative("Wet loads", loads);
+            ScenarioManager manager = (ScenarioManager)host.Tables.DataSource.ScenarioManager;
+            manager.AlternativeGroups.AddRange(new IAlternativeGroup[] { new AlternativeGroup("Network", network), new AlternativeGroup("Loads", loads) });
+            Scenario root = new Scenario("sc-000", "Base") { IsActive = true };
+            Scenario design2030 = new Scenario("sc-101", "Design 2030", root);
+            Scenario retrofit = new Scenario("sc-102", "2030 retrofit", design2030);
+            Scenario design2050 = new Scenario("sc-201", "Design 2050", root);
+            Scenario wet2050 = new Scenario("sc-202", "2050 wet", design2050);
+            root.Alternatives.AddRange(new[] { network, loads });
+            design2030.Alternatives.AddRange(new[] { network2030, loads });
+            retrofit.Alternatives.AddRange(new[] { network2030, loads });
+            design2050.Alternatives.AddRange(new[] { network2050, loads });
+            wet2050.Alternatives.AddRange(new[] { network2050, wet });
+            manager.BaseScenario = root;
+
             DataTable table = host.Report(ScenarioTemplate(d => d.ScenarioHierarchyEnabled = true)).Tables["Scenario hierarchy"];
 
-            Assert.Equal(new[] { "Scenario", "Active", "Parent", "Comment", "Network", "Catchments", "HD boundaries" }, table.ColumnNames());
-            Assert.Equal(new object[] { "Base", "True", "", "", "Base network", "Base catchments", "Base loads" }, table.Rows[0].ItemArray);
-            Assert.Equal(new object[] { "Future", "False", "Base", "2050 planning", "Base network", "Base catchments", "Base loads" }, table.Rows[1].ItemArray);
+            Assert.Equal(new[] { "Scenario", "Active", "Parent", "Comment", "Network", "Loads" }, table.ColumnNames());
+            Assert.Equal(new object[] { "Base", "True", "", "", "Base network", "Base loads" }, table.Rows[0].ItemArray);
+            Assert.Equal(new object[] { "Base", "Design 2030", "2030 retrofit", "Design 2050", "2050 wet" }, table.Column("Scenario"));
+            Assert.Equal(new object[] { "", "Base", "Design 2030", "Base", "Design 2050" }, table.Column("Parent"));
+            Assert.Equal(new object[] { "Base network", "Network 2030", "Network 2030", "Network 2050", "Network 2050" }, table.Column("Network"));
+            Assert.Equal(new object[] { "Base loads", "Base loads", "Base loads", "Base loads", "Wet loads" }, table.Column("Loads"));
             Assert.Equal(1, host.UndoRedo.ClearCount);
         }
 
@@ -139,6 +161,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
             data.ChangedFields.Add(new ScenarioDifferenceItem { TableName = "msm_Node", MUID = "N1", FieldName = "Diameter", ValueInScenario1 = 1.5, ValueInScenario2 = 1.0 });
             data.ChangedFields.Add(new ScenarioDifferenceItem { TableName = "msm_Node", MUID = "N1", FieldName = "TypeNo", ValueInScenario1 = 2, ValueInScenario2 = 1 });
             data.ChangedFields.Add(new ScenarioDifferenceItem { TableName = "msm_Node", MUID = "N1", FieldName = "GroundLevel", ValueInScenario1 = null, ValueInScenario2 = 12.0 });
+            data.ChangedFields.Add(new ScenarioDifferenceItem { TableName = "msm_Node", MUID = "N1", FieldName = "GeomX", ValueInScenario1 = 110.0, ValueInScenario2 = 100.0 });
             data.ChangedFields.Add(new ScenarioDifferenceItem { TableName = "msm_Node", MUID = "N4", FieldName = "Secret", ValueInScenario1 = "x", ValueInScenario2 = "y" });
             data.ChangedFields.Add(new ScenarioDifferenceItem { TableName = "msm_Node", MUID = "N4", FieldName = "Diameter", ValueInScenario1 = 2.0, ValueInScenario2 = 2.0 });
             host.Tables.RecordedDifferences[DataTableContainer.DifferenceKey("Future", "Base")] = data;
@@ -148,7 +171,9 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
             Assert.Equal(new object[] { "N1", "N1" }, nodes.Column("MUID"));
             Assert.Equal(new object[] { "Manhole", "Basin" }, nodes.Column("TypeNo"));
             Assert.Equal(new object[] { 12.0, 0.0 }, nodes.Column("GroundLevel"));
-            Assert.Equal(" 1,3; 2,3; 1,2; 2,2; 1,4; 2,4;", nodes.ExtendedProperties["HighlightChangedCells"]);
+            Assert.Equal(new object[] { 100.0, 110.0 }, nodes.Column("GeomX"));
+            Assert.Equal(new object[] { 200.0, 200.0 }, nodes.Column("GeomY"));
+            Assert.Equal(" 1,3; 2,3; 1,2; 2,2; 1,4; 2,4; 1,5; 2,5;", nodes.ExtendedProperties["HighlightChangedCells"]);
         }
 
         [Fact]
