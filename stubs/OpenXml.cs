@@ -1,6 +1,9 @@
 // Stand-in for LANNOLOR.Services.Provider.OpenXML, the spreadsheet writer, handed on to ClosedXML.
+using System;
 using System.Data;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using ClosedXML.Excel;
 
 namespace LANNOLOR.Services.Provider.OpenXML
@@ -26,11 +29,21 @@ namespace LANNOLOR.Services.Provider.OpenXML
 
         /// <summary>
         /// A name that a spreadsheet accepts for a sheet: at most 31 characters, none of : \ / ? * [ ].
+        /// A longer name keeps its start and ends in a code computed from the whole name, so that
+        /// different names give different sheets.
         /// </summary>
         public static string AsValidSheetName(this string name)
         {
             string valid = new string(name.Select(c => ":\\/?*[]".IndexOf(c) < 0 ? c : '_').ToArray());
-            return valid.Length > 31 ? valid.Substring(0, 31) : valid;
+            if (valid.Length <= 31)
+            {
+                return valid;
+            }
+            using (MD5 md5 = MD5.Create())
+            {
+                string code = BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(name)), 0, 3).Replace("-", "");
+                return valid.Substring(0, 24) + "~" + code;
+            }
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using LANNOLOR.Amelia.Tools.ReportingEngine.Example;
 using Xunit;
@@ -99,13 +100,22 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
         [Fact]
         public void XlsxHoldsASheetForEachTableButTheImageWithTheColumnsTheReportShows()
         {
-            string target = Export(Report(), EnumExportTypes.Xlsx, "xlsx");
+            string target = Export(Report(configuration =>
+            {
+                foreach (string alias in new[] { "Network loads (discharges) summary by load type", "Network loads (discharges) summary by temporal variation" })
+                {
+                    Configuration.BaseTable table = ModelTableTests.NodeTable();
+                    table.Alias = alias;
+                    configuration.ModelSetupTables.Add(table);
+                }
+            }), EnumExportTypes.Xlsx, "xlsx");
 
             string workbook = ZipEntryText(target, "xl/workbook.xml");
             Assert.Contains("name=\"Model description\"", workbook);
             Assert.Contains("name=\"Nodes\"", workbook);
             Assert.Contains("name=\"Node summary\"", workbook);
-            Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(workbook, "<(x:)?sheet ").Count);
+            Assert.Equal(2, Regex.Matches(workbook, "name=\"Network loads [^\"]*~[0-9A-F]{6}\"").Cast<Match>().Select(m => m.Value).Distinct().Count());
+            Assert.Equal(5, Regex.Matches(workbook, "<(x:)?sheet ").Count);
             string summary = ZipEntryText(target, "xl/tables/table3.xml");
             Assert.Contains("name=\"Diameter\"", summary);
             Assert.DoesNotContain("name=\"Node\"", summary);
