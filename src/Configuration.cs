@@ -458,9 +458,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
             /// </summary>
             public override bool IsEmpty()
             {
-                // Only these six flags are counted. A summary with only the module list or the
-                // scenario name switched on is treated as empty.
-                return !(Enabled && (DateEnabled || ProjectFilePathEnabled || ProjectDBEnabled || ProjectTitleEnabled || ProjectDescriptionEnabled || CommentEnabled));
+                return !(Enabled && (DateEnabled || ProjectFilePathEnabled || ProjectDBEnabled || ProjectTitleEnabled || ProjectDescriptionEnabled || ProjectModulesEnabled || ScenarioNameEnabled || CommentEnabled));
             }
         }
 

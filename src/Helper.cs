@@ -112,25 +112,25 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
         public static void Write(string xmlFile, Configuration reportConfiguration)
         {
             XmlSerializer serializer = new XmlSerializer(typeof(Configuration));
-            XmlTextWriter writer = new XmlTextWriter(xmlFile, System.Text.Encoding.Unicode)
+            using (XmlTextWriter writer = new XmlTextWriter(xmlFile, System.Text.Encoding.Unicode)
             {
                 Formatting = Formatting.Indented
-            };
-
-            serializer.Serialize(writer, reportConfiguration);
-            writer.Flush();
-            writer.Close();
+            })
+            {
+                serializer.Serialize(writer, reportConfiguration);
+                writer.Flush();
+            }
         }
 
         public static Configuration Read(string xmlFile)
         {
             // Setting XmlResolver to null stops external resources referenced by the file from
             // being resolved.
-            XmlReader reader = new XmlTextReader(xmlFile) { XmlResolver = null };
-            XmlSerializer serializer = new XmlSerializer(typeof(Configuration));
-            Configuration c = serializer.Deserialize(reader) as Configuration;
-            reader.Close();
-            return c;
+            using (XmlReader reader = new XmlTextReader(xmlFile) { XmlResolver = null })
+            {
+                XmlSerializer serializer = new XmlSerializer(typeof(Configuration));
+                return serializer.Deserialize(reader) as Configuration;
+            }
         }
 
         /// <summary>
@@ -423,7 +423,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                 {
                     // Each row's values are written into the shared variables before evaluation,
                     // so the variables always carry the current row.
-                    pair.Value.Value = row[pair.Key] ?? null;
+                    pair.Value.Value = row[pair.Key] is DBNull ? null : row[pair.Key];
                 }
 
                 // The cast assumes the expression yields a bool. A non-boolean expression fails
@@ -1116,7 +1116,7 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
                 {
                     // Width - 1 and Height - 1 keep the right and bottom edges of the outline
                     // inside the image.
-                    graphics.DrawRectangle(new Pen(Brushes.Black), new Rectangle(0, 0, bitmap.Width - 1, bitmap.Height - 1));
+                    graphics.DrawRectangle(Pens.Black, new Rectangle(0, 0, bitmap.Width - 1, bitmap.Height - 1));
                 }
             }
 

@@ -522,27 +522,28 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
             }
 
             var settings = new XmlWriterSettings { CloseOutput = true, Indent = true };
-            var writer = XmlWriter.Create(fileName, settings);
-            writer.WriteComment(string.Format("Template Name: {0}", Configuration.Name));
-            if (!string.IsNullOrEmpty(Configuration.Comment))
-                writer.WriteComment(string.Format("Template Comment: {0}", Configuration.Comment));
-            if (Configuration.UseStyle)
+            using (var writer = XmlWriter.Create(fileName, settings))
             {
-                var styleFn = Configuration.StyleFileName;
-                if (Configuration.CopyStyleFileToTarget)
+                writer.WriteComment(string.Format("Template Name: {0}", Configuration.Name));
+                if (!string.IsNullOrEmpty(Configuration.Comment))
+                    writer.WriteComment(string.Format("Template Comment: {0}", Configuration.Comment));
+                if (Configuration.UseStyle)
                 {
-                    var destFn = Path.Combine(Path.GetDirectoryName(fileName), Path.GetFileName(styleFn));
-                    if (!File.Exists(destFn)) File.Copy(styleFn, destFn);
-                    styleFn = Path.GetFileName(styleFn);
+                    var styleFn = Configuration.StyleFileName;
+                    if (Configuration.CopyStyleFileToTarget)
+                    {
+                        var destFn = Path.Combine(Path.GetDirectoryName(fileName), Path.GetFileName(styleFn));
+                        if (!File.Exists(destFn)) File.Copy(styleFn, destFn);
+                        styleFn = Path.GetFileName(styleFn);
+                    }
+
+                    var processingInstruction = string.Format("type=\"text/xsl\" href=\"{0}\"", styleFn);
+                    writer.WriteProcessingInstruction("xml-stylesheet", processingInstruction);
                 }
 
-                var processingInstruction = string.Format("type=\"text/xsl\" href=\"{0}\"", styleFn);
-                writer.WriteProcessingInstruction("xml-stylesheet", processingInstruction);
+                dataSet.WriteXml(writer, XmlWriteMode.WriteSchema);
+                writer.Flush();
             }
-
-            dataSet.WriteXml(writer, XmlWriteMode.WriteSchema);
-            writer.Flush();
-            writer.Close();
 
             if (WorkItem != null)
             {
@@ -733,9 +734,9 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine
 
             groupcMapping.Add("Total");
 
-            var valuesDictionary = new Dictionary<Configuration.AggregationEnum, Dictionary<string, object>>();
             for (int i = 0; i < groupcMapping.Count; i++)
             {
+                var valuesDictionary = new Dictionary<Configuration.AggregationEnum, Dictionary<string, object>>();
                 foreach (DataColumn column in dt.Columns)
                 {
                     if (column.IsNumeric())

@@ -155,19 +155,28 @@ namespace LANNOLOR.Amelia.Tools.ReportingEngine.Tests
         }
 
         [Fact]
-        public void ResultSummaryLeavesTheTimeOut()
+        public void ResultSummaryLeavesTheTimeOutAndGivesEachGroupOnlyItsOwnValues()
         {
-            ResultEntity entity = NetworkResults().AsResultEntity();
+            ResultData data = NetworkResults();
+            data.DataSets.Add(DataSet(new Res1DNode { Id = "N3" }, Item(WaterLevel, 1, new[] { 7f }, new[] { 7.5f })));
+            ResultEntity entity = data.AsResultEntity();
             Configuration.Result result = new Configuration.Result(entity) { Alias = "Levels" };
             result.Locations.Add(new Configuration.Location("N1", ItemTypeEnum.Node, true));
+            Configuration.Result byStep = new Configuration.Result(entity) { Alias = "Levels by step" };
+            byStep.Locations.Add(new Configuration.Location("N3", ItemTypeEnum.Node, true));
+            byStep.Statistics.Groups.Add(new Configuration.BaseObject("DateTime", true));
             ReportingEngine engine;
-            PumpModel(entity, out engine, TestModel.Template(result));
+            PumpModel(entity, out engine, TestModel.Template(result, byStep));
 
-            DataTable summary = TestModel.Read(engine.Run()).Tables["Levels"];
+            DataSet report = TestModel.Read(engine.Run());
 
+            DataTable summary = report.Tables["Levels"];
             Assert.Equal(new[] { "Aggregation", "Node 'N1' - Water level [m]" }, summary.ColumnNames());
             Assert.Equal(new object[] { "Count", "Sum", "Min", "Max", "Average" }, summary.Column("Aggregation"));
             Assert.Equal(new object[] { 3.0, 31.5, 10.0, 11.0, 10.5 }, summary.Column("Node 'N1' - Water level [m]"));
+            // N3's series ends a step early, so the last step's group has no value to show.
+            object[] lastStep = report.Tables["Levels by step"].Column("Node 'N3' - Water level [m]").Skip(10).Take(5).ToArray();
+            Assert.Equal(new object[] { 0.0, 0.0, DBNull.Value, DBNull.Value, DBNull.Value }, lastStep);
         }
 
         [Fact]
